@@ -160,6 +160,137 @@ public partial class MainMenuUI : MonoBehaviour
         RefreshHub();
     }
 
+    // ===================== STORE BUILD =====================
+
+    private void BuildStoreHeader(Transform parent)
+    {
+        var title = MakeText("StoreTitle", parent, 0.03f, 0.88f, 0.4f, 0.98f,
+            "STORE", 40, TextAnchor.MiddleLeft, UITheme.TextPrimary);
+        title.fontStyle = FontStyle.Bold;
+        // Blank placeholder icons, tinted per currency.
+        storeMcAmountText = BuildCurrencyPill(parent, "McPill",
+            new Vector2(0.55f, 0.88f), new Vector2(0.75f, 0.98f),
+            UITheme.GetWhitePixel(), new Color(1f, 0.85f, 0.35f), GetMcDisplay());
+        storeCcAmountText = BuildCurrencyPill(parent, "CcPill",
+            new Vector2(0.76f, 0.88f), new Vector2(0.97f, 0.98f),
+            UITheme.GetWhitePixel(), new Color(0.55f, 0.4f, 0.85f), GetCcDisplay());
+    }
+
+    private void BuildStoreTabs(Transform parent)
+    {
+        for (int i = 0; i < StoreSectionLabels.Length; i++)
+        {
+            int section = i;
+            storeSectionTabs[i] = BuildShopBuyButton(parent, $"StoreTab_{i}", StoreSectionLabels[i],
+                new Vector2(0.03f + i * 0.24f, 0.80f), new Vector2(0.25f + i * 0.24f, 0.87f),
+                UITheme.TextSecondary, () => SwitchStoreSection(section));
+            var line = new GameObject($"StoreTabLine_{i}", typeof(RectTransform), typeof(Image));
+            line.transform.SetParent(storeSectionTabs[i].transform, false);
+            var lineRT = line.GetComponent<RectTransform>();
+            lineRT.anchorMin = new Vector2(0.1f, 0f);
+            lineRT.anchorMax = new Vector2(0.9f, 0.06f);
+            lineRT.offsetMin = Vector2.zero;
+            lineRT.offsetMax = Vector2.zero;
+            line.GetComponent<Image>().color = UITheme.TextPrimary;
+            storeSectionUnderlines[i] = line;
+        }
+    }
+
+    private void BuildStoreSections(Transform parent)
+    {
+        var area = new GameObject("StoreSections", typeof(RectTransform));
+        area.transform.SetParent(parent, false);
+        var areaRT = area.GetComponent<RectTransform>();
+        areaRT.anchorMin = new Vector2(0.03f, 0.11f);
+        areaRT.anchorMax = new Vector2(0.97f, 0.79f);
+        areaRT.offsetMin = Vector2.zero;
+        areaRT.offsetMax = Vector2.zero;
+
+        storeSectionContents[0] = BuildItemsSection(area.transform);
+        storeSectionContents[1] = BuildPetsSkinsSection(area.transform);
+
+        storeSectionContents[2] = UITheme.MakePanel(area.transform, "PassesSection");
+        BuildShopBuyButton(storeSectionContents[2].transform, "LifetimePassBtn", "LIFETIME PASS",
+            new Vector2(0.15f, 0.4f), new Vector2(0.45f, 0.6f), new Color(1f, 0.85f, 0.35f), OnLifetimePassClicked);
+        BuildShopBuyButton(storeSectionContents[2].transform, "SeasonalPassBtn", "SEASONAL PASS",
+            new Vector2(0.55f, 0.4f), new Vector2(0.85f, 0.6f), new Color(0.45f, 0.85f, 1f), OnSeasonalPassClicked);
+
+        storeSectionContents[3] = UITheme.MakePanel(area.transform, "CoinPacksSection");
+        MakeText("CoinPacksSoon", storeSectionContents[3].transform, Vector2.zero, Vector2.one,
+            "- COMING SOON -", 24, TextAnchor.MiddleCenter, new Color(0.4f, 0.4f, 0.4f));
+
+        SwitchStoreSection(currentStoreSection);
+    }
+
+    // ITEMS: the balances, the restock line, the 3 x 3 card grid and the message line.
+    private GameObject BuildItemsSection(Transform parent)
+    {
+        var section = UITheme.MakePanel(parent, "ItemsSection");
+        shopCoresText = MakeText("ShopCores", section.transform, 0.02f, 0.93f, 0.25f, 1f,
+            "MC: 0", 18, TextAnchor.MiddleLeft, new Color(1f, 0.85f, 0.35f));
+        shopCcText = MakeText("ShopCc", section.transform, 0.25f, 0.93f, 0.5f, 1f,
+            "CC: 0", 18, TextAnchor.MiddleLeft, new Color(0.85f, 0.7f, 1f));
+        shopRestockText = MakeText("ShopRestock", section.transform, 0.5f, 0.93f, 0.98f, 1f,
+            "", 14, TextAnchor.MiddleRight, new Color(0.7f, 0.7f, 0.7f));
+        shopMessageText = MakeText("ShopMessage", section.transform, 0.02f, 0f, 0.98f, 0.05f,
+            "", 14, TextAnchor.MiddleCenter, Color.white);
+        for (int i = 0; i < shopInventory.Length; i++)
+            BuildShopCard(i, section.transform, 0.02f + (i % 3) * 0.33f, 0.63f - (i / 3) * 0.29f, 0.3f, 0.27f);
+        return section;
+    }
+
+    // The Pipi skin card: 100 CC and BUY until it is owned.
+    private GameObject BuildPetsSkinsSection(Transform parent)
+    {
+        var section = UITheme.MakePanel(parent, "PetsSkinsSection");
+        var title = MakeText("PipiName", section.transform, 0.35f, 0.62f, 0.65f, 0.75f,
+            "PIPI", 28, TextAnchor.MiddleCenter, UITheme.TextPrimary);
+        title.fontStyle = FontStyle.Bold;
+        MakeText("PipiDesc", section.transform, 0.3f, 0.5f, 0.7f, 0.62f,
+            "Character skin", 16, TextAnchor.MiddleCenter, UITheme.TextSecondary);
+        if (PlayerPrefs.GetInt("skinOwned_pipi", 0) == 1)
+        {
+            bool equipped = CharacterSkinManager.Instance != null && CharacterSkinManager.Instance.EquippedSkinId == "pipi";
+            MakeText("PipiOwned", section.transform, 0.3f, 0.3f, 0.7f, 0.45f,
+                equipped ? "OWNED / EQUIPPED" : "OWNED", 20, TextAnchor.MiddleCenter, new Color(1f, 0.85f, 0.1f));
+        }
+        else
+        {
+            MakeText("PipiPrice", section.transform, 0.35f, 0.38f, 0.65f, 0.48f,
+                "100 CC", 20, TextAnchor.MiddleCenter, new Color(0.85f, 0.7f, 1f));
+            BuildShopBuyButton(section.transform, "PipiBuyBtn", "BUY",
+                new Vector2(0.4f, 0.24f), new Vector2(0.6f, 0.36f), new Color(0.55f, 0.4f, 0.85f), OnPipiPurchaseClicked);
+        }
+        return section;
+    }
+
+    private void BuildStoreFooter(Transform parent)
+    {
+        BuildShopBuyButton(parent, "StoreBackBtn", "BACK",
+            new Vector2(0.03f, 0.02f), new Vector2(0.18f, 0.09f), UITheme.TextSecondary, OnStoreBackClicked);
+    }
+
+    private void RefreshAllCcDisplays()
+    {
+        string cc = GetCcDisplay();
+        if (storeCcAmountText != null) storeCcAmountText.text = cc;
+        if (shopCcText != null) shopCcText.text = $"CC: {cc}";
+    }
+
+    // The ITEMS section's message line.
+    private void ShowInventoryMessage(string message, Color color)
+    {
+        if (shopMessageText == null) return;
+        shopMessageText.text = message;
+        shopMessageText.color = color;
+    }
+
+    private void MarkSkinOwnedLocally(string skinId)
+    {
+        PlayerPrefs.SetInt($"skinOwned_{skinId}", 1);
+        PlayerPrefs.Save();
+    }
+
     // Refresh PETS & SKINS after state changes.
     private void RebuildPetsSkinsSection()
     {
@@ -332,6 +463,40 @@ public partial class MainMenuUI : MonoBehaviour
     private void OnSeasonalPassClicked()
     {
         ShowStoreToast("SEASONAL PASS COMING SOON");
+    }
+
+    // ===================== STAT GEM OVERLAY =====================
+
+    private void OpenStatGemOverlay()
+    {
+        if (menuCanvas == null) return;
+        var overlay = UITheme.MakePanel(menuCanvas.transform, "StatGemOverlay");
+        var gem = System.Array.Find(shopInventory, s => s.type == ShopItemType.StatGem);
+        var title = MakeText("Title", overlay.transform, 0.2f, 0.62f, 0.8f, 0.72f,
+            gem.name.ToUpper(), 32, TextAnchor.MiddleCenter, GetItemBorderColor(gem.type));
+        title.fontStyle = FontStyle.Bold;
+        MakeText("Body", overlay.transform, 0.2f, 0.45f, 0.8f, 0.6f,
+            gem.description, 18, TextAnchor.MiddleCenter, UITheme.TextSecondary);
+        BuildShopBuyButton(overlay.transform, "StatGemCancelBtn", "CANCEL",
+            new Vector2(0.25f, 0.3f), new Vector2(0.45f, 0.4f), new Color(0.35f, 0.25f, 0.3f),
+            () => Destroy(overlay));
+        BuildShopBuyButton(overlay.transform, "StatGemUseBtn", "USE",
+            new Vector2(0.55f, 0.3f), new Vector2(0.75f, 0.4f), GetItemBorderColor(gem.type),
+            () => { Destroy(overlay); UseStatGem(); });
+    }
+
+    private async void UseStatGem()
+    {
+        var result = await SupabaseClient.UseStatGemAsync(System.Guid.NewGuid().ToString());
+        if (result == null || !result.ok)
+        {
+            ShowInventoryMessage(result == null ? "server unavailable" : SpendMcReasonToText(result.reason_code),
+                new Color(0.9f, 0.5f, 0.5f));
+            return;
+        }
+        PlayerPrefs.SetString("statGemLastUseUtcTicks", System.DateTime.UtcNow.Ticks.ToString());
+        PlayerPrefs.Save();
+        await RefreshShopStateFromServer();
     }
 
     private ShopItemType storedBagPopupTier = ShopItemType.Empty;
@@ -529,6 +694,34 @@ public partial class MainMenuUI : MonoBehaviour
     private readonly Dictionary<string, Text> questCardTakeLabels = new Dictionary<string, Text>();
     private readonly List<GameObject> contractRowObjects = new List<GameObject>();
     private readonly List<GameObject> recentCompletedRows = new List<GameObject>();
+
+    public enum ShopItemType
+    {
+        Empty,
+        HealthPotion,
+        HiPotion,
+        SuperPotion,
+        StatGem,
+        ManasMagnet,
+        PureWater,
+        Pickaxe,
+        Orby,
+    }
+
+    private GameObject menuCanvas;
+    private GameObject hubPanel;
+    private GameObject storePanel;
+    private Text hubBalanceText;
+    private Text navArrow;
+    private Text storeMcAmountText;
+    private Text storeCcAmountText;
+    private Text shopCoresText;
+    private Text shopCcText;
+    private Text shopRestockText;
+    private Text shopMessageText;
+    private bool shopPurchaseInProgress;
+    private bool _pipiPurchaseInFlight;
+    private System.DateTime nextShopRefreshUtc;
 
     /// <summary>
     /// Plain data row for a shop slot; price is in MC and ccPrice is derived from it using

@@ -7,6 +7,94 @@ using UnityEngine.UI;
 
 public partial class MainMenuUI : MonoBehaviour
 {
+    // ===================== MENU START =====================
+
+    private void Start()
+    {
+        menuCanvas = new GameObject("MenuCanvas", typeof(RectTransform), typeof(Canvas));
+
+        hubPanel = UITheme.MakePanel(menuCanvas.transform, "HubPanel");
+        var title = MakeText("HubTitle", hubPanel.transform, 0.1f, 0.70f, 0.9f, 0.85f,
+            "MAIN MENU", 48, TextAnchor.MiddleCenter, UITheme.TextPrimary);
+        title.fontStyle = FontStyle.Bold;
+        hubBalanceText = MakeText("HubBalance", hubPanel.transform, 0.1f, 0.60f, 0.9f, 0.68f,
+            "", 22, TextAnchor.MiddleCenter, UITheme.TextSecondary);
+        hubButtons.Add(BuildShopBuyButton(hubPanel.transform, "HubStoreBtn", "STORE",
+            new Vector2(0.4f, 0.40f), new Vector2(0.6f, 0.50f), new Color(1f, 0.85f, 0.35f), OnStoreClicked));
+        navArrow = MakeText("NavArrow", hubPanel.transform, 0f, 0f, 0f, 0f,
+            "▶", 28, TextAnchor.MiddleRight, UITheme.TextPrimary);
+
+        BuildStorePanel(menuCanvas.transform);
+        // The hub is the first screen.
+        OnStoreBackClicked();
+        KickServerRefreshIfAuthed();
+    }
+
+    private void Update()
+    {
+        UpdateRestockDisplay();
+        // Once a second while the store is open, so the Stat Gem's WAIT m:ss counts down and the
+        // balances follow the background refreshes.
+        if (storePanel == null || !storePanel.activeSelf || DateTime.UtcNow < nextShopRefreshUtc) return;
+        nextShopRefreshUtc = DateTime.UtcNow.AddSeconds(1);
+        if (storeMcAmountText != null) storeMcAmountText.text = GetMcDisplay();
+        RefreshShopDisplay();
+    }
+
+    private void HideAll()
+    {
+        if (hubPanel != null) hubPanel.SetActive(false);
+        if (storePanel != null) storePanel.SetActive(false);
+    }
+
+    private void RefreshHub()
+    {
+        if (hubBalanceText != null) hubBalanceText.text = $"MC: {GetMcDisplay()}   CC: {GetCcDisplay()}";
+        MoveArrowTo(hubButtons.Count > 0 ? hubButtons[0] : null);
+    }
+
+    // Puts the navigation arrow just left of the selected button; null hides it.
+    private void MoveArrowTo(Button target)
+    {
+        if (navArrow == null) return;
+        navArrow.gameObject.SetActive(target != null);
+        if (target == null) return;
+        var targetRT = target.GetComponent<RectTransform>();
+        var arrowRT = navArrow.GetComponent<RectTransform>();
+        arrowRT.anchorMin = new Vector2(targetRT.anchorMin.x - 0.05f, targetRT.anchorMin.y);
+        arrowRT.anchorMax = new Vector2(targetRT.anchorMin.x, targetRT.anchorMax.y);
+    }
+
+    // Once signed in: remote strings, progression (MC and bag), then the shop state (CC, stock,
+    // restock, cooldown), and the screens that show them.
+    private async void KickServerRefreshIfAuthed()
+    {
+        if (WalletManager.Instance == null || !WalletManager.Instance.IsAuthenticated) return;
+        await RemoteStrings.RefreshAsync();
+        await RefreshCcBalanceAfterSpendAsync();
+        await RefreshShopStateFromServer();
+        if (storeMcAmountText != null) storeMcAmountText.text = GetMcDisplay();
+        RefreshHub();
+    }
+
+    private Text MakeText(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax,
+        string text, int size, TextAnchor anchor, Color color)
+    {
+        var txt = UITheme.MakeText(parent, name, text, size, anchor, color, false);
+        var rt = txt.GetComponent<RectTransform>();
+        rt.anchorMin = anchorMin;
+        rt.anchorMax = anchorMax;
+        rt.offsetMin = Vector2.zero;
+        rt.offsetMax = Vector2.zero;
+        return txt;
+    }
+
+    private Text MakeText(string name, Transform parent, float xMin, float yMin, float xMax, float yMax,
+        string text, int size, TextAnchor anchor, Color color)
+    {
+        return MakeText(name, parent, new Vector2(xMin, yMin), new Vector2(xMax, yMax), text, size, anchor, color);
+    }
+
     // ===================== SHOP ITEM BORDER COLORS =====================
 
     private Color GetItemBorderColor(ShopItemType type)
@@ -494,7 +582,7 @@ public partial class MainMenuUI : MonoBehaviour
 
     // ===================== ITEM KEY MAPPING =====================
 
-    private string MapShopItemToServerKey(MainMenuUI.ShopItemType type)
+    internal static string MapShopItemToServerKey(MainMenuUI.ShopItemType type)
     {
         switch (type)
         {
