@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -15,6 +18,21 @@ static class Scene
         if (sessionToken != null) PlayerPrefs.SetString("walletSessionToken", sessionToken);
         PlayerPrefs.Save();
         MenuScene.Load();
+    }
+
+    // The game-server stand-in on a free loopback port, with SUPABASE_URL pointing at it.
+    public static GameServer StartServer(Action<ServerState> seed)
+    {
+        var state = ServerState.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        seed?.Invoke(state);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var server = new GameServer(state, port);
+        server.Start();
+        Environment.SetEnvironmentVariable("SUPABASE_URL", $"http://127.0.0.1:{port}");
+        return server;
     }
 
     public static string Text(string name)
