@@ -50,6 +50,13 @@ static class Scene
         return GameObject.Find(name) != null;
     }
 
+    // The store toast's label, or null when no toast is up.
+    public static string ToastText()
+    {
+        var toast = GameObject.Find("StorePurchaseToast");
+        return toast != null ? toast.GetComponentInChildren<Text>().text : null;
+    }
+
     public static void Click(string name)
     {
         Assert.True(MenuScene.Click(name), $"{name} is not an active, interactable button");

@@ -130,7 +130,7 @@ public class ServerTests : IDisposable
         Scene.Click("PipiBuyBtn");
         Scene.Until(() => Scene.Shown("PipiOwned"));
         Assert.Equal("OWNED / EQUIPPED", Scene.Text("PipiOwned"));
-        Assert.Equal("PIPI UNLOCKED", ToastText());
+        Assert.Equal("PIPI UNLOCKED", Scene.ToastText());
         Assert.False(Scene.Shown("PipiBuyBtn"));
         Assert.Equal(50_000_000, state.cc_balance_dust);
         Assert.Contains("pipi", state.owned_skins);
@@ -142,14 +142,14 @@ public class ServerTests : IDisposable
         var state = OpenShop(s => s.cc_balance_dust = 99_500_000);
         Scene.Click("StoreTab_1");
         Scene.Click("PipiBuyBtn");
-        Assert.Equal("NOT ENOUGH CC", ToastText());
+        Assert.Equal("NOT ENOUGH CC", Scene.ToastText());
         Assert.Empty(state.owned_skins);
         server.Stop();
 
         state = OpenShop(s => s.owned_skins.Add("pipi"));
         Scene.Click("StoreTab_1");
         Scene.Click("PipiBuyBtn");
-        Scene.Until(() => ToastText() == "PIPI ALREADY OWNED");
+        Scene.Until(() => Scene.ToastText() == "PIPI ALREADY OWNED");
         Assert.Equal("pipi", CharacterSkinManager.Instance.EquippedSkinId);
         Assert.Equal(150_000_000, state.cc_balance_dust);
 
@@ -159,12 +159,6 @@ public class ServerTests : IDisposable
         Scene.Click("HubStoreBtn");
         Scene.Click("StoreTab_1");
         Scene.Click("PipiBuyBtn");
-        Assert.Equal("SIGN IN FIRST", ToastText());
-    }
-
-    private static string ToastText()
-    {
-        var toast = GameObject.Find("StorePurchaseToast");
-        return toast != null ? toast.GetComponentInChildren<Text>().text : null;
+        Assert.Equal("SIGN IN FIRST", Scene.ToastText());
     }
 }

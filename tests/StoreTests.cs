@@ -123,18 +123,14 @@ public class StoreTests
         Scene.Load();
         Scene.Click("HubStoreBtn");
         Scene.Click("LifetimePassBtn");
-        Assert.Equal("LIFETIME PASS COMING SOON", ToastText());
+        Assert.Equal("LIFETIME PASS COMING SOON", Scene.ToastText());
         FrameLoop.RunFor(2.6);
         Assert.False(Scene.Shown("StorePurchaseToast"));
 
         Scene.Click("SeasonalPassBtn");
-        Assert.Equal("SEASONAL PASS COMING SOON", ToastText());
+        Assert.Equal("SEASONAL PASS COMING SOON", Scene.ToastText());
     }
 
-    private static string ToastText()
-    {
-        return GameObject.Find("StorePurchaseToast").GetComponentInChildren<Text>().text;
-    }
 
     private static Color Border(int index)
     {
