@@ -426,15 +426,15 @@ public partial class MainMenuUI : MonoBehaviour
         toastImg.raycastTarget = false;
 
         var borderGo = new GameObject("Border", typeof(RectTransform), typeof(Image));
-        borderGo.transform.SetParent(toastGo.transform, false);
-        // Placed first among the toast's children so the label draws above it.
-        borderGo.transform.SetSiblingIndex(0);
+        // A child draws after its parent, so the border is the toast's sibling, placed just before it.
+        borderGo.transform.SetParent(storePanel.transform, false);
+        borderGo.transform.SetSiblingIndex(toastGo.transform.GetSiblingIndex());
         var brt = borderGo.GetComponent<RectTransform>();
-        brt.anchorMin = Vector2.zero;
-        brt.anchorMax = Vector2.one;
+        brt.anchorMin = trt.anchorMin;
+        brt.anchorMax = trt.anchorMax;
         brt.offsetMin = new Vector2(-2f, -2f);
-        // The border is 2 units larger than the toast on every side; since it is a child, it is
-        // drawn after the toast background.
+        // The border is 2 units larger than the toast on every side and drawn before the toast
+        // background, so only its 2-unit edge shows.
         brt.offsetMax = new Vector2(2f, 2f);
         var borderImg = borderGo.GetComponent<Image>();
         borderImg.color = new Color(0.45f, 0.85f, 1f, 0.95f);
@@ -445,6 +445,7 @@ public partial class MainMenuUI : MonoBehaviour
         if (lbl != null) lbl.fontStyle = FontStyle.Bold;
 
         StartCoroutine(DismissStoreToast(toastGo, 2.5f));
+        StartCoroutine(DismissStoreToast(borderGo, 2.5f));
     }
 
     private IEnumerator DismissStoreToast(GameObject go, float seconds)

@@ -124,8 +124,14 @@ public class StoreTests
         Scene.Click("HubStoreBtn");
         Scene.Click("LifetimePassBtn");
         Assert.Equal("LIFETIME PASS COMING SOON", Scene.ToastText());
+        // Unity draws a parent before its children, and siblings in order: the border goes just before the toast.
+        var toast = GameObject.Find("StorePurchaseToast").transform;
+        var border = GameObject.Find("Border").transform;
+        Assert.Same(toast.parent, border.parent);
+        Assert.Equal(toast.GetSiblingIndex() - 1, border.GetSiblingIndex());
         FrameLoop.RunFor(2.6);
         Assert.False(Scene.Shown("StorePurchaseToast"));
+        Assert.False(Scene.Shown("Border"));
 
         Scene.Click("SeasonalPassBtn");
         Assert.Equal("SEASONAL PASS COMING SOON", Scene.ToastText());

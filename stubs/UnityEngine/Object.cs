@@ -153,6 +153,11 @@ namespace UnityEngine
             newParent?.children.Add(this);
         }
 
+        public int GetSiblingIndex()
+        {
+            return parentTransform.children.IndexOf(this);
+        }
+
         public void SetSiblingIndex(int index)
         {
             parentTransform.children.Remove(this);
