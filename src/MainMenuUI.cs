@@ -206,11 +206,10 @@ public partial class MainMenuUI : MonoBehaviour
         itemPriceCcTexts[index].fontStyle = FontStyle.Bold;
 
         // MC Buy (left, 48% width) — captures the card index for the click handler
-        int capturedIndex = index;
         itemBuyButtons[index] = BuildShopBuyButton(cardGO.transform,
             $"ShopBuyMc_{index}", "MC",
             new Vector2(0.05f, 0.02f), new Vector2(0.48f, 0.18f),
-            borderColor, () => OnBuyClicked(capturedIndex, false));
+            borderColor, () => OnBuyClicked(index, false));
         // Both buy buttons are added to the navigation list in order, MC first and then CC.
         shopNavButtons.Add(itemBuyButtons[index]);
 
@@ -219,7 +218,7 @@ public partial class MainMenuUI : MonoBehaviour
             $"ShopBuyCc_{index}", "CC",
             new Vector2(0.52f, 0.02f), new Vector2(0.95f, 0.18f),
             new Color(0.55f, 0.4f, 0.85f), // purple border for CC
-            () => OnBuyClicked(capturedIndex, true));
+            () => OnBuyClicked(index, true));
         shopNavButtons.Add(itemBuyCcButtons[index]);
     }
 
